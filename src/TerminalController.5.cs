@@ -1,4 +1,3 @@
-using Dorrabex.Common.Utilities;
 using Dorrabex.QMagic.DAL;
 using Dorrabex.QMagic.WebTerminal.Models;
 using System;

@@ -1,5 +1,4 @@
 using Dorrabex.QMagic.DAL;
-using Dorrabex.QMagic.WebTerminal.App_Helper;
 using Dorrabex.QMagic.WebTerminal.Helpers;
 using Dorrabex.QMagic.WebTerminal.Models;
 using System;

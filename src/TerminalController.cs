@@ -1,5 +1,4 @@
 using Dorrabex.QMagic.DAL;
-using Dorrabex.QMagic.DAL.Services;
 using Dorrabex.QMagic.WebTerminal.Models;
 using System;
 using System.Collections.Generic;

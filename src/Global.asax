@@ -1,0 +1,1 @@
+<%@ Application Inherits="Dorrabex.QMagic.WebTerminal.MvcApplication" Language="C#" %>
