@@ -25,9 +25,9 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 {
                     UserID = Convert.ToInt32(Session["MagicUser"]);
                 }
-                else if (Response.Cookies["MagicUserCookie"].Values["UserID"] != null) // Cookie varmı diye bakıyoruz
+                else if (Request.Cookies["MagicUserCookie"] != null && Request.Cookies["MagicUserCookie"].Values["UserID"] != null) // Cookie varmı diye bakıyoruz
                 {
-                    UserID = Convert.ToInt32(Response.Cookies["MagicUserCookie"].Values["UserID"]);
+                    UserID = Convert.ToInt32(Request.Cookies["MagicUserCookie"].Values["UserID"]);
                 }
                 if (UserID != 0 && err == null)
                 {
@@ -297,8 +297,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             Response.Cookies.Add(MyCookie);
             MyCookie.Values.Remove("UserID");
             MyCookie.Values.Clear();
-            Response.Cookies.Remove("MagicUserCookie");
-            Response.Cookies.Clear();
             Session["MagicUser"] = null;
             Session["MagicLanguage"] = null;
             return RedirectToAction("", "Home");

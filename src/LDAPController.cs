@@ -48,8 +48,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 else
                 {
                     // When Active Directory sign-in is turned off in qmConfig, no domain lookup is
-                    // made.
-                    return RedirectToAction("Home");
+                    // made and the clerk goes to the sign-in page.
+                    return RedirectToAction("Index", "Home");
                 }
             }
         }
