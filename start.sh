@@ -1,6 +1,7 @@
 #!/bin/bash
 # Starts the web terminal on 127.0.0.1: builds the site if needed, creates the database from
-# src/App_Data/schema.sql if there is none, then runs fastcgi-mono-server4 behind nginx.
+# src/App_Data/schema.sql if there is none, then runs fastcgi-mono-server4 behind nginx and the
+# SMS gateway stand-in (stubs/sms_gateway.py).
 # Ctrl-C stops what it started.
 set -e
 cd "$(dirname "$0")"
@@ -44,6 +45,8 @@ CONF
 
 PIDS=""
 trap 'kill $PIDS 2>/dev/null; wait' INT TERM EXIT
+python3 stubs/sms_gateway.py 9443 $RUN/sms-gateway.log 2> $RUN/sms-gateway.err &
+PIDS="$PIDS $!"
 MONO_IOMAP=all fastcgi-mono-server4 --applications=/:$ROOT/src --socket=tcp:127.0.0.1:$FCGI_PORT > $RUN/fastcgi.log 2>&1 &
 PIDS="$PIDS $!"
 nginx -c $RUN/nginx.conf -p $RUN > /dev/null 2>&1 &

@@ -28,9 +28,9 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 if (db.qmTransferService.Where(x => x.TicketID == Ticket.TicketID).ToList().Count() > 0)
                 {
                     ViewBag.isTransferred = true;
-                    // Ordered by TransferTime so the view lists the ticket's moves between
-                    // services in the order they happened.
-                    ViewBag.TransferredService = db.qmTransferService.Where(x => x.TicketID == Ticket.TicketID).OrderBy(x => x.TransferTime).ToList();
+                    // Ordered by TransferTime, after loading (it is stored as ticks), so the view
+                    // lists the ticket's moves between services in the order they happened.
+                    ViewBag.TransferredService = db.qmTransferService.Where(x => x.TicketID == Ticket.TicketID).ToList().OrderBy(x => x.TransferTime).ToList();
                 }
                 ViewBag.Ticket = Ticket;
                 ViewBag.Service = Service;

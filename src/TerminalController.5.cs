@@ -127,7 +127,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             httpClientHandler.ClientCertificateOptions = ClientCertificateOption.Manual;
             using (var client = new HttpClient(httpClientHandler))
             {
-                client.BaseAddress = new Uri("https://sms-gateway.example:9443/");
+                client.BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["SmsGatewayUrl"]);
                 var response = client.GetAsync("api?action=sendmessage&username=<SMS_USERNAME>&password=<SMS_PASSWORD>&recipient=" + Uri.EscapeDataString(PhoneNumber ?? string.Empty) + "&messagetype=SMS:TEXT:UCS2&messagedata=" + Uri.EscapeDataString(MessageBody ?? string.Empty));
                 response.Wait();
                 var result = response.Result;

@@ -39,7 +39,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     }
 
                     // A terminal with TerminalNumber 0 counts as unknown, like a missing one, and
-                    // goes back home with eid 7.
+                    // goes back home with err 7.
                     if(LoginTerminal != null && LoginTerminal.TerminalNumber != 0 && LoginUser != null)
                     {
                         ViewBag.LoginUser = LoginUser;
@@ -148,7 +148,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                     // TransferTerminalID.
                                     if (CheckTransfer != null)
                                         if (CheckTransfer.TransferTerminalID == LoginTerminal.TerminalID)
-                                            if (CheckTransferService.TransferCalled == true)
+                                            if (CheckTransfer.TransferCalled == true)
                                                 ViewBag.AutoFillTicket = notended;
 
                                 }
@@ -159,15 +159,15 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     }
                     else
                     {
-                        return RedirectToAction("Index", "Home", new { eid = 7, EtName = ComputerName });
+                        return RedirectToAction("Index", "Home", new { err = 7, EtName = ComputerName });
                     }
 
                 }
             }
             catch(Exception e)
             {
-                // Any failure above redirects home with eid 8 instead of showing an error page.
-                return RedirectToAction("Index", "Home", new { eid = 8, e = e });
+                // Any failure above redirects home with err 8 instead of showing an error page.
+                return RedirectToAction("Index", "Home", new { err = 8, e = e });
             }
 
         }
