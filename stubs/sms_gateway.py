@@ -26,6 +26,9 @@ class Gateway(BaseHTTPRequestHandler):
                                   "text": query.get("messagedata", [""])[0]}, ensure_ascii=False) + "\n")
         self.answer(200, "OK")
 
+    def log_message(self, *args):
+        pass
+
     def answer(self, code, body):
         self.send_response(code)
         self.send_header("Content-Type", "text/plain")
