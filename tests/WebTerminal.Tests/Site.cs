@@ -17,7 +17,10 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
     {
         public static void ResetDatabase(params string[] Sql)
         {
-            string DbFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QMagic.test.db");
+            // Outside the test folder: Mono's web configuration there reloads when a file appears.
+            string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webterminal-tests")).FullName;
+            AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
+            string DbFile = Path.Combine(Folder, "QMagic.test.db");
             SQLiteConnection.ClearAllPools();
             File.Delete(DbFile);
             using (var Connection = new SQLiteConnection("data source=" + DbFile))
