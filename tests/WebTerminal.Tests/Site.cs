@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Mvc;
@@ -15,12 +17,19 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
     // A fresh database from the shipped schema, and controllers joined to a fake request.
     public static class Site
     {
+        // Mono's first HttpCookie puts the web configuration, which finds no Web.config outside a
+        // host, in place of the tests' App.config; the App.config is put back.
+        static Site()
+        {
+            FieldInfo ConfigSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object AppConfig = ConfigSystem.GetValue(null);
+            new HttpCookie("MagicUserCookie");
+            ConfigSystem.SetValue(null, AppConfig);
+        }
+
         public static void ResetDatabase(params string[] Sql)
         {
-            // Outside the test folder: Mono's web configuration there reloads when a file appears.
-            string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webterminal-tests")).FullName;
-            AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
-            string DbFile = Path.Combine(Folder, "QMagic.test.db");
+            string DbFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QMagic.test.db");
             SQLiteConnection.ClearAllPools();
             File.Delete(DbFile);
             using (var Connection = new SQLiteConnection("data source=" + DbFile))
