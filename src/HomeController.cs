@@ -196,8 +196,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             string userPassword = "";
                             if (ACTIVE_DIRECTORY)
                             {
-                                // PIN YAPISI KONTROL ET
-                                userPassword = Request.Form["txtPassword"];
+                                // PIN YAPISI KONTROL ET: PIN soruluyorsa CreateUser'daki gibi hash'lenir
+                                userPassword = configData.UsePinForADLogin ? UserHelper.HashPassword(Request.Form["txtPassword"]) : Request.Form["txtPassword"];
 
                             }
                             else
