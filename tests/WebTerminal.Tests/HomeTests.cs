@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Mvc;
 using Dorrabex.QMagic.DAL;
 using Dorrabex.QMagic.WebTerminal.Controllers;
+using Dorrabex.QMagic.WebTerminal.Helpers;
 using Xunit;
 
 namespace Dorrabex.QMagic.WebTerminal.Tests
@@ -80,11 +81,17 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
         }
 
         [Fact]
-        public void SelectLanguageKeepsTheLanguageInTheSession()
+        public void SelectLanguageTurnsThePagesOfTheSessionToArabicAndBack()
         {
             var Session = new Dictionary<string, object>();
-            Site.Join(new HomeController(), Session).SelectLanguage("ar");
-            Assert.Equal("ar", Session["MagicLanguage"]);
+            var Controller = Site.Join(new HomeController(), Session);
+            Controller.SelectLanguage("ar");
+            Assert.Equal("تسجيل الدخول", LanguageHelper.Word(Session["MagicLanguage"], "Sign in"));
+            Assert.Equal("rtl", LanguageHelper.Direction(Session["MagicLanguage"]));
+
+            Controller.SelectLanguage("en");
+            Assert.Equal("Sign in", LanguageHelper.Word(Session["MagicLanguage"], "Sign in"));
+            Assert.Equal("ltr", LanguageHelper.Direction(Session["MagicLanguage"]));
         }
     }
 }
