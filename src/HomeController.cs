@@ -127,9 +127,9 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return "ERROR_FETCH_AD_USER_NAME : " + ex.ToString();
+                return "ERROR_FETCH_AD_USER_NAME";
             }
 
 
@@ -294,9 +294,12 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
             HttpCookie MyCookie = Response.Cookies["MagicUserCookie"];
             MyCookie.Expires = DateTime.Now.AddYears(-1);
-            Response.Cookies.Add(MyCookie);
             MyCookie.Values.Remove("UserID");
             MyCookie.Values.Clear();
+            Response.Cookies.Remove("MagicUserCookie");
+            Response.Cookies.Clear();
+            // The expired cookie is added after the clearing, so the browser is told to delete it.
+            Response.Cookies.Add(MyCookie);
             Session["MagicUser"] = null;
             Session["MagicLanguage"] = null;
             return RedirectToAction("", "Home");

@@ -168,11 +168,11 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Failures come back as a string, not an exception. Callers then use that string
                 // as the username in their lookups.
-                return "ERROR_FETCH_AD_USER_NAME" + " : " + ex.ToString();
+                return "ERROR_FETCH_AD_USER_NAME";
             }
         }
     }
