@@ -127,6 +127,11 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 db.SaveChanges();
 
                 qmTicket returnticket = db.qmTicket.Where(x => x.CustomerID == customer.CustomerID).OrderByDescending(x => x.TicketID). Take(1).FirstOrDefault();
+                // A customer with no ticket yet gets no ticket SMS.
+                if (returnticket == null)
+                {
+                    return View();
+                }
                 qmService Taketicketservice = db.qmService.Where(x => x.ServiceID == returnticket.ServiceID).FirstOrDefault();
                 string English = "Dear " + customer.Name + " " + customer.Surname + ", Your ticket number is " + returnticket.TicketPrefix + returnticket.TicketNumber.ToString() + " for " + Taketicketservice.ServiceName + ". Please proceed to the waiting area to be called up for service.";
                 string Arabic = "عزيزي " + customer.Name + " " + customer.Surname + " رقم التذكرة هو " + returnticket.TicketPrefix + returnticket.TicketNumber.ToString() + " الي " + Taketicketservice.ServiceName + " .يرجي التوجه الي منطقة الانتظار حتي يتم استدعاؤك للخدمة.";

@@ -145,7 +145,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
 
                 ViewBag.isSendSMS = isSendSMS;
-                ViewBag.isSendSMS = true;
 
 
 

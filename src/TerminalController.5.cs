@@ -34,7 +34,9 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         var CallTicket = ctx.qmTicket.Where(x => x.TicketID == ticket.TicketID).FirstOrDefault();
                         if (CallTicket.TicketID != 0)
                         {
-                            var Transfer = ctx.qmTransfer.Where(x => x.TicketID == CallTicket.TicketID).FirstOrDefault();
+                            // Only a terminal transfer not yet called decides the branch: a ticket called
+                            // there and then transferred to a service goes on as a service transfer.
+                            var Transfer = ctx.qmTransfer.Where(x => x.TicketID == CallTicket.TicketID && (x.TransferCalled == null || x.TransferCalled == false)).FirstOrDefault();
                             var TransferService = ctx.qmTransferService.Where(x => x.TicketID == CallTicket.TicketID).FirstOrDefault();
                             if (Transfer != null || TransferService != null)
                             {
@@ -97,7 +99,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             {
                                 string strBody = "عزيزي " + Customer.Name + " " + Customer.Surname + " رقم تذكرتك هو " + CallTicket.TicketPrefix + ' ' + CallTicket.TicketNumber + " الي " + Service.ServiceName + " ، يرجى التوجه للغرفه " + Terminal.TerminalName + " لتلقي الخدمة.";
                                 ViewBag.isSendSMS = SendSMS(Customer.Phone, ("Dear " + Customer.Name + " " + Customer.Surname + " Your ticket number is " + CallTicket.TicketPrefix + CallTicket.TicketNumber + " for " + Service.ServiceName + " please proceed to " + Terminal.TerminalName + " to be served." + "\n\n" + strBody));
-                                ViewBag.isSendSMS = true;
                             }
                         }
                         else
@@ -112,8 +113,11 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 }
                 catch (Exception ex)
                 {
-                    transaction.Rollback();
+                    // A committed transaction has no connection left and is not rolled back.
+                    if (transaction.UnderlyingTransaction.Connection != null)
+                        transaction.Rollback();
                 }
+                transaction.Dispose();
             }
             return View();
         }

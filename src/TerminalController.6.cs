@@ -73,7 +73,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 _entities.Configuration.ProxyCreationEnabled = false;
 
                 qmTerminal terminal = _entities.qmTerminal.Where(x => x.TerminalID == TerminalID).FirstOrDefault();
-                List<qmTerminal> otherterminals = _entities.qmTerminal.Where(x => x.MacroID == terminal.MacroID).ToList();
+                List<qmTerminal> otherterminals = _entities.qmTerminal.Where(x => x.MacroID == terminal.MacroID && x.TerminalID != TerminalID).ToList();
 
                 List<qmTicketHistory> histories = _entities.qmTicketHistory.Where(x => x.TakedAction == "Park").Where(x => x.TerminalID == TerminalID).Where(z=> z.IsCalled == null || z.IsCalled == false).OrderBy(x=>x.ActionTime).ToList();
                 foreach (qmTerminal oterminal in otherterminals)

@@ -67,7 +67,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                   + Terminal.TerminalName + " لتلقي الخدمة.";
 
                 ViewBag.isSendSMS = SendSMS(Customer.Phone, "Dear " + Customer.Name + " " + Customer.Surname + " Your ticket number is " + Ticket.TicketPrefix + Ticket.TicketNumber.ToString() + " for " + Service.ServiceName + " please proceed to " + Terminal.TerminalName + " to be served.\n\n" + txtOne);
-                ViewBag.isSendSMS = true;
  
             }
 
@@ -130,7 +129,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                   + theServiceObj.ServiceName + "  ، يرجى المتابعة إلى منطقة الانتظار ليتم استدعاؤك للخدمة."; 
 
                 ViewBag.isSendSMS = SendSMS(theCustomerObj.Phone, "Dear " + theCustomerObj.Name + " " + theCustomerObj.Surname + " Your ticket " + theTicketObj.TicketPrefix + theTicketObj.TicketNumber.ToString() + " has been transferred to " + theServiceObj.ServiceName + ". Please proceed to the waiting area to be called up for service.\n\n" + txtOne);
-                ViewBag.isSendSMS = true;
             }
 
             ViewBag.RowEffect = ReturnType; 

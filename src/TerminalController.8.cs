@@ -107,7 +107,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             var FifoAllTicket = new List<qmTicket>();
             var AdvanceTicketResult = new List<qmTicket>();
             int SayacFIFO = 0;
-            QMagicEntities qmContext = new QMagicEntities();
+            using (QMagicEntities qmContext = new QMagicEntities())
             using (var dbContextTransaction = qmContext.Database.BeginTransaction())
             {
                 try
@@ -238,7 +238,9 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                 ToplamCallCount += callcount;
                                 var result = new Helpers.AdvanceItem { ServiceID = serviceid, SegmentID = segmentid, CallCount = callcount };
                                 AdvanceItems.Add(result);
-                                AdvanceTicketList.AddRange(qmContext.qmTicket.Where(x => x.CalledTerminalID == null & x.CalledUserID == null && x.CallingTime == null && x.ServiceID == serviceid && x.SegmentID == segmentid && x.BranchID == terminal.BranchID).ToList());
+                                // An entry with count 0 is never called, so its tickets are not listed.
+                                if (callcount > 0)
+                                    AdvanceTicketList.AddRange(qmContext.qmTicket.Where(x => x.CalledTerminalID == null & x.CalledUserID == null && x.CallingTime == null && x.ServiceID == serviceid && x.SegmentID == segmentid && x.BranchID == terminal.BranchID).ToList());
                                 for (int i = 0; i < callcount; i++)
                                 {
                                     Segments.Add(segmentid);
@@ -302,7 +304,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         }
                     }
                     dbContextTransaction.Commit();
-                    var TakeAllTicketForTerminal = MacroTicket.Take(200).ToList();
+                    // Lines of the same type add the same accumulated list, so each ticket is kept once.
+                    var TakeAllTicketForTerminal = MacroTicket.Distinct().Take(200).ToList();
                     return TakeAllTicketForTerminal;
                 }
                 catch (Exception)

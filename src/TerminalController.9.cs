@@ -32,13 +32,15 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 // Seconds are kept so the pause, work time and reset bounds compare to the second.
                 TimeSpan.TryParse(DateTime.Now.Hour.ToString() + ":" + DateTime.Now.Minute.ToString() + ":" + DateTime.Now.Second.ToString(), out ts);
                 // To check the ticket restricted service time and generate restriction message
-                if ((ts > qmService.PauseStart && ts < qmService.PauseEnd) || (ts < qmService.WorkTimeStart && ts > qmService.WorkTimeFinish))
+                // Outside working hours is before the start or after the finish; for hours that run
+                // past midnight, between the finish and the start.
+                if ((ts > qmService.PauseStart && ts < qmService.PauseEnd) || (qmService.WorkTimeStart <= qmService.WorkTimeFinish ? (ts < qmService.WorkTimeStart || ts > qmService.WorkTimeFinish) : (ts < qmService.WorkTimeStart && ts > qmService.WorkTimeFinish)))
                 {
                     if (!(bool)qmService.Is24Hours)
                     {
                         // This ticket is returned to the caller but never saved. The "PAUSE"
                         // prefix is what keeps it out of the database below.
-                        ticket.BranchID = 1;
+                        ticket.BranchID = BranchID;
                         ticket.ServiceID = qmService.ServiceID;
                         ticket.TicketNumber = 0;
                         // The save step tests for this exact prefix, so changing it here means
@@ -194,7 +196,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 // The text message is sent before the ticket is saved, so a failed save can leave
                 // a customer holding a number that is not recorded.
                 qmCustomer Customer = new qmCustomer();
-                if (CustomerID != null)
+                // A pause ticket is never saved, so no SMS is sent for it.
+                if (CustomerID != null && ticket.TicketPrefix != "PAUSE")
                 {
                     Customer = db.qmCustomer.Find(CustomerID);
                     // The message is sent in English followed by Arabic, each built from the same
@@ -203,7 +206,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     string ArabicMsg = "عزيزي " + Customer.Name + " " + Customer.Surname + " رقم التذكرة هو " + ticket.TicketPrefix + ticket.TicketNumber + " الي " + qmService.ServiceName + " .يرجي التوجه الي منطقة الانتظار حتي يتم استدعاؤك للخدمة.";
                     bool isSent = SendSMS(Customer.Phone, EnMsg + "\n\n" + ArabicMsg);
                     ViewBag.isSendSMS = isSent;
-                    ViewBag.isSendSMS = true;
                 }
             }
 

@@ -83,7 +83,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                         // The lazy pattern takes each segment element separately. Greedy matching
                         // would join neighbouring elements into one.
-                        var Segmentmatches = Regex.Matches(Macros.XMLField, SegmentsPattern);
+                        var Segmentmatches = Regex.Matches(Macros?.XMLField ?? "", SegmentsPattern);
 
                         var SegmentPlaceHolder = Segmentmatches.Cast<Match>().Select(match => match.Value).ToList();
                         // Builds a comma-separated list with no trailing comma. For example,

@@ -85,7 +85,7 @@ namespace Dorrabex.QMagic.WebTerminal.Helpers
             { "Phone", "الهاتف" },
             { "Change phone", "تغيير الهاتف" },
             { "Save and send the ticket by SMS", "حفظ وإرسال التذكرة برسالة نصية" },
-            { "The phone number is saved and the ticket is sent by SMS.", "تم حفظ رقم الهاتف وإرسال التذكرة برسالة نصية." }
+            { "The phone number is saved.", "تم حفظ رقم الهاتف." }
         };
 
         public static string Word(object Language, string English)

@@ -57,10 +57,16 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
         {
             Site.ResetDatabase(TerminalTests.Counters, "UPDATE qmService SET PauseStart = " + Ticks(-60) + ", PauseEnd = " + Ticks(60) + ";");
             Assert.Equal("PAUSE", new TerminalController().PrintNextTicket(1, 1, 1, null, null).TicketPrefix);
+            var ForCustomer = new TerminalController();
+            ForCustomer.PrintNextTicket(1, 1, 1, null, 1);
+            Assert.Null(ForCustomer.ViewBag.isSendSMS);
             using (QMagicEntities db = new QMagicEntities())
             {
                 Assert.Equal(0, db.qmTicket.Count());
             }
+
+            Site.ResetDatabase(TerminalTests.Counters, "UPDATE qmService SET WorkTimeStart = " + Ticks(60) + ", WorkTimeFinish = " + Ticks(120) + ";");
+            Assert.Equal("PAUSE", new TerminalController().PrintNextTicket(1, 1, 1, null, null).TicketPrefix);
         }
 
         [Fact]
@@ -103,6 +109,7 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
                 TerminalTests.Ticket(101, 9), TerminalTests.Ticket(501, 9, Segment: 2), TerminalTests.Ticket(102, 9));
             Assert.Equal(new[] { 1, 3, 2, 5, 4 }, Macro("<line type=\"Advance\"><ad><service>1</service><segment>1</segment><count>2</count></ad>" +
                 "<ad><service>1</service><segment>2</segment><count>1</count></ad></line>"));
+            Assert.Empty(Macro("<line type=\"Advance\"><ad><service>1</service><segment>1</segment><count>0</count></ad></line>"));
         }
     }
 }

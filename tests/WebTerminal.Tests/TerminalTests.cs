@@ -103,6 +103,10 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
             Assert.Equal(1, Called.CalledTerminalID);
             Assert.Equal(1, Called.CalledUserID);
             Assert.Null(Load(1).CallingTime);
+
+            Site.ResetDatabase(Counters, Ticket(100, 5), "UPDATE qmTicket SET CustomerID = 1; DELETE FROM qmService WHERE ServiceID = 1;");
+            Assert.Equal(1, ((ViewResult)Clerk().NextCall(1, 1)).ViewBag.ticketid);
+            Assert.NotNull(Load(1).CallingTime);
         }
 
         [Fact]
@@ -115,6 +119,14 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
             {
                 Assert.True(db.qmTransfer.Single().TransferCalled);
                 Assert.NotNull(db.qmTransfer.Single().TransferCallTime);
+            }
+
+            Site.ResetDatabase(Counters, Ticket(100, 5, true), "INSERT INTO qmTransfer (TicketID, TransferTerminalID, TransferCalled) VALUES (1, 1, 1);" +
+                "INSERT INTO qmTransferService (TicketID, TransferSegmentID) VALUES (1, 2); UPDATE qmMacro SET XMLField = '<macro><line type=\"ST\"><st><service>1</service><segment>2</segment></st></line></macro>';");
+            Clerk().NextCall(1, 1);
+            using (QMagicEntities db = new QMagicEntities())
+            {
+                Assert.True(db.qmTransferService.Single().TransferCalled);
             }
         }
 
@@ -145,7 +157,7 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
             Site.ResetDatabase(Counters, Ticket(100, 5, true));
             Clerk().ParkTicket(1, 1);
             var Parked = (ViewResult)Clerk().ParkList(1);
-            var History = ((List<qmTicketHistory>)Parked.ViewBag.ParkHistory).First();
+            var History = ((List<qmTicketHistory>)Parked.ViewBag.ParkHistory).Single();
             Assert.Equal(1, ((List<qmTicket>)Parked.ViewBag.ParkedList).Single().TicketID);
 
             var Called = (ViewResult)Clerk().CallFromPark(History.TicketHistoryID, 1);
@@ -237,6 +249,9 @@ namespace Dorrabex.QMagic.WebTerminal.Tests
             {
                 Assert.Equal("5550202", db.qmCustomer.Find(1).Phone);
             }
+
+            Site.ResetDatabase(Counters);
+            Assert.IsType<ViewResult>(Clerk().SaveNewPhone(1, "5550303"));
         }
 
         [Fact]
