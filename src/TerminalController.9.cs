@@ -43,8 +43,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         ticket.BranchID = BranchID;
                         ticket.ServiceID = qmService.ServiceID;
                         ticket.TicketNumber = 0;
-                        // The save step tests for this exact prefix, so changing it here means
-                        // changing it there too.
+                        // The SMS and save steps test for this exact prefix, so changing it here
+                        // means changing it there too.
                         ticket.TicketPrefix = "PAUSE";
                         ticket.PrintTime = DateTime.Now;
                     }
