@@ -102,7 +102,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             string LogOnUserIdentityName = Request.LogonUserIdentity.Name;
                             if (LogOnUserIdentityName == "")
                             {
-                                return "ERROR_FETCH_AD_USER_NAME"; ;
+                                return "ERROR_FETCH_AD_USER_NAME";
                             }
                             else
                             {

@@ -22,7 +22,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 qmTicketHistory TicketHistoryobj =
                       db.qmTicketHistory.Where(x => x.TicketHistoryID == TicketID).FirstOrDefault();
 
-                CalledTicketID = Convert.ToInt32(TicketHistoryobj.TicketID.ToString());
+                CalledTicketID = TicketHistoryobj.TicketID;
                 TicketHistoryobj.IsCalled = true;
                 TicketHistoryobj.ActionEndTime = DateTime.Now;
                 db.Entry(TicketHistoryobj).State = EntityState.Modified;
@@ -88,7 +88,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 qmService theServiceObj = db.qmService.Find(theSegmentObj.ServiceID);
 
                 qmTicket theTicketObj = db.qmTicket.Find(TicketID);
-                qmTicket TicketContent = db.qmTicket.Find(theTicketObj.TicketID);
 
                 qmCustomer theCustomerObj = db.qmCustomer.Find(theTicketObj.CustomerID);
 

@@ -23,9 +23,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 qmTicket Ticket = qmContext.qmTicket.Where(x => x.TicketID == TicketID).FirstOrDefault();
                 qmService Service = qmContext.qmService.Where(x => x.ServiceID == Ticket.ServiceID).FirstOrDefault();
                 qmSegment Segment = qmContext.qmSegment.Where(x => x.SegmentID == Ticket.SegmentID).FirstOrDefault();
-                qmCustomer Customer = new qmCustomer();
-
-                Customer = qmContext.qmCustomer.Where(x => x.CustomerID == Ticket.CustomerID).FirstOrDefault();
+                qmCustomer Customer = qmContext.qmCustomer.Where(x => x.CustomerID == Ticket.CustomerID).FirstOrDefault();
 
                 ViewBag.Ticket = Ticket;
                 ViewBag.Service = Service;
@@ -55,8 +53,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             {
                 IPAddress myIP = IPAddress.Parse(IP);
                 IPHostEntry GetIPHost = Dns.GetHostEntry(myIP);
-                string s = GetIPHost.HostName.ToString();
-                return s;
+                return GetIPHost.HostName;
             }
             catch (Exception ex)
             {
@@ -97,16 +94,14 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
         public List<qmTicket> ServiceMacroNextTicket(int TerminalID, int? MacroID)
         {
-            var mcr = new qmMacro();
-            var terminal = new qmTerminal();
+            qmMacro mcr;
+            qmTerminal terminal;
             var MacroTicket = new List<qmTicket>();
-            var FifoTicket = new List<qmTicket>();
             var AppointmentTicket = new List<qmTicket>();
             var ServiceTicket = new List<qmTicket>();
             var AllTTicket = new List<qmTicket>();
             var FifoAllTicket = new List<qmTicket>();
             var AdvanceTicketResult = new List<qmTicket>();
-            int SayacFIFO = 0;
             using (QMagicEntities qmContext = new QMagicEntities())
             using (var dbContextTransaction = qmContext.Database.BeginTransaction())
             {
@@ -114,13 +109,13 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 {
                     if (MacroID == null)
                     {
-                        mcr = GetMacroByTerminal(Convert.ToInt32(TerminalID));
-                        terminal = GetTerminal(Convert.ToInt32(TerminalID));
+                        mcr = GetMacroByTerminal(TerminalID);
+                        terminal = GetTerminal(TerminalID);
                     }
                     else
                     {
                         mcr = qmContext.qmMacro.Find(MacroID);
-                        terminal = GetTerminal(Convert.ToInt32(TerminalID));
+                        terminal = GetTerminal(TerminalID);
                     }
                     var XMLResult = mcr.XMLField;
                     var XMLParse = XElement.Parse(XMLResult);
@@ -132,7 +127,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             int Appointment = Convert.ToInt32(elsline.Element("argument").Value);
                             var app = qmContext.qmAppointment.Find(Appointment);
                             var suan = DateTime.Now;
-                            TimeSpan timeCompare = TimeSpan.Parse("00:00:59");
                             var APPQuery = qmContext.qmTicket.Where(x => x.AppointmentID == app.AppointmentID &&
                                                                         x.BranchID == terminal.BranchID &&
                                                                         x.PrintTime.Month == suan.Month &&
@@ -206,9 +200,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         }
                         if (elsline.Attribute("type").Value == "FIFO")
                         {
-                            FifoTicket.Clear();
-                            var fi = new List<qmTicket>();
-                            var fiseg = new List<qmSegment>();
                             var fi2 = new List<qmTicket>();
                             foreach (var fifo in elsline.Elements("fifo"))
                             {
@@ -226,7 +217,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                         if (elsline.Attribute("type").Value == "Advance")
                         {
-                            List<Helpers.AdvanceItem> AdvanceItems = new List<Helpers.AdvanceItem>();
+                            List<AdvanceItem> AdvanceItems = new List<AdvanceItem>();
                             List<qmTicket> AdvanceTicketList = new List<qmTicket>();
                             List<int> Segments = new List<int>();
                             int ToplamCallCount = 0;
@@ -236,8 +227,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                 int segmentid = Convert.ToInt32(ad.Element("segment").Value);
                                 int callcount = Convert.ToInt32(ad.Element("count").Value);
                                 ToplamCallCount += callcount;
-                                var result = new Helpers.AdvanceItem { ServiceID = serviceid, SegmentID = segmentid, CallCount = callcount };
-                                AdvanceItems.Add(result);
+                                AdvanceItems.Add(new AdvanceItem { ServiceID = serviceid, SegmentID = segmentid, CallCount = callcount });
                                 // An entry with count 0 is never called, so its tickets are not listed.
                                 if (callcount > 0)
                                     AdvanceTicketList.AddRange(qmContext.qmTicket.Where(x => x.CalledTerminalID == null & x.CalledUserID == null && x.CallingTime == null && x.ServiceID == serviceid && x.SegmentID == segmentid && x.BranchID == terminal.BranchID).ToList());
@@ -305,8 +295,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     }
                     dbContextTransaction.Commit();
                     // Lines of the same type add the same accumulated list, so each ticket is kept once.
-                    var TakeAllTicketForTerminal = MacroTicket.Distinct().Take(200).ToList();
-                    return TakeAllTicketForTerminal;
+                    return MacroTicket.Distinct().Take(200).ToList();
                 }
                 catch (Exception)
                 {

@@ -18,8 +18,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
         [IsLogged]
         public ActionResult NextCall(int TerminalID, int UserID)
         {
-            List<qmTicket> listTicket = new List<qmTicket>();
-            qmTerminal Terminal = new qmTerminal();
+            List<qmTicket> listTicket;
+            qmTerminal Terminal;
             using (QMagicEntities ctx = new QMagicEntities())
             {
                 DbContextTransaction transaction = ctx.Database.BeginTransaction();
@@ -111,7 +111,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         ViewBag.BagMessage = "TicketCalled(0," + TerminalID + ")   [" + DateTime.Now + "]   ";
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // A committed transaction has no connection left and is not rolled back.
                     if (transaction.UnderlyingTransaction.Connection != null)

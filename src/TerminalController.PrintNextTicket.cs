@@ -195,17 +195,15 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 }
                 // The text message is sent before the ticket is saved, so a failed save can leave
                 // a customer holding a number that is not recorded.
-                qmCustomer Customer = new qmCustomer();
                 // A pause ticket is never saved, so no SMS is sent for it.
                 if (CustomerID != null && ticket.TicketPrefix != "PAUSE")
                 {
-                    Customer = db.qmCustomer.Find(CustomerID);
+                    qmCustomer Customer = db.qmCustomer.Find(CustomerID);
                     // The message is sent in English followed by Arabic, each built from the same
                     // prefix and number shown on the ticket.
                     string EnMsg = "Dear " + Customer.Name + " " + Customer.Surname + ", Your ticket number is " + ticket.TicketPrefix + ticket.TicketNumber + " for " + qmService.ServiceName + ". Please proceed to the waiting area to be called up for service.";
                     string ArabicMsg = "عزيزي " + Customer.Name + " " + Customer.Surname + " رقم التذكرة هو " + ticket.TicketPrefix + ticket.TicketNumber + " الي " + qmService.ServiceName + " .يرجي التوجه الي منطقة الانتظار حتي يتم استدعاؤك للخدمة.";
-                    bool isSent = SendSMS(Customer.Phone, EnMsg + "\n\n" + ArabicMsg);
-                    ViewBag.isSendSMS = isSent;
+                    ViewBag.isSendSMS = SendSMS(Customer.Phone, EnMsg + "\n\n" + ArabicMsg);
                 }
             }
 

@@ -93,7 +93,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             using (QMagicEntities db = new QMagicEntities())
             {
               qmTicket Ticket =  db.qmTicket.Where(x => x.TicketID == TicketID).FirstOrDefault();
-                Ticket.CustomerID = Convert.ToInt32(CustomerID);
+                Ticket.CustomerID = CustomerID;
                 db.Entry(Ticket).State = System.Data.Entity.EntityState.Modified;
                 db.SaveChanges();
             }
@@ -135,7 +135,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 qmService Taketicketservice = db.qmService.Where(x => x.ServiceID == returnticket.ServiceID).FirstOrDefault();
                 string English = "Dear " + customer.Name + " " + customer.Surname + ", Your ticket number is " + returnticket.TicketPrefix + returnticket.TicketNumber.ToString() + " for " + Taketicketservice.ServiceName + ". Please proceed to the waiting area to be called up for service.";
                 string Arabic = "عزيزي " + customer.Name + " " + customer.Surname + " رقم التذكرة هو " + returnticket.TicketPrefix + returnticket.TicketNumber.ToString() + " الي " + Taketicketservice.ServiceName + " .يرجي التوجه الي منطقة الانتظار حتي يتم استدعاؤك للخدمة.";
-                Boolean Result = SendSMS(customer.Phone, English + "\n\n" + Arabic);
+                SendSMS(customer.Phone, English + "\n\n" + Arabic);
                
 
             }

@@ -23,11 +23,9 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 ViewBag.WaitingList = WaitingList;
 
 
-                    var Serivce = new List<qmService>();
-                Serivce = db.qmService.ToList();
+                var Serivce = db.qmService.ToList();
 
-                var Segment = new List<qmSegment>();
-                Segment = db.qmSegment.ToList();
+                var Segment = db.qmSegment.ToList();
                 ViewBag.ServiceList = Serivce;
                 ViewBag.SegmentList = Segment;
             }
@@ -97,7 +95,6 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
 
                 var TicketParked = db.qmTicket.Find(TicketID);
-                var ticketoUpdate = db.qmTicket.Find(TicketParked.TicketID);
                 var Customer = db.qmCustomer.Find(TicketParked.CustomerID);
 
                 TimeSpan CallingTime;
@@ -141,11 +138,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     Customer.Name = "Patient";
                     Customer.Surname = "";
                 }
-                var isSendSMS = SendSMS(Customer.Phone, "Dear " + Customer.Name + " " + Customer.Surname + " Your ticket " + TicketParked.TicketPrefix + TicketParked.TicketNumber.ToString() + " has been transferred to " + servicetoTransfer.ServiceName + ". Please proceed to the waiting area to be called up for service.");
-
-
-                ViewBag.isSendSMS = isSendSMS;
-
+                ViewBag.isSendSMS = SendSMS(Customer.Phone, "Dear " + Customer.Name + " " + Customer.Surname + " Your ticket " + TicketParked.TicketPrefix + TicketParked.TicketNumber.ToString() + " has been transferred to " + servicetoTransfer.ServiceName + ". Please proceed to the waiting area to be called up for service.");
 
 
 

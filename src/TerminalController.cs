@@ -33,8 +33,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                     if (Session["MagicUser"] != null)
                     {
-                        // The session holds the user ID in a form whose string converts to an int.
-                        int UserID = Convert.ToInt32(Session["MagicUser"].ToString());
+                        int UserID = Convert.ToInt32(Session["MagicUser"]);
                         LoginUser = db.qmUser.Where(x => x.UserID == UserID).FirstOrDefault();
                     }
 
@@ -97,16 +96,14 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             // Only the last match skips the separator.
                             if (index != SegmentPlaceHolder.Count())
                             {
-                                var newstr = i;
-                                newstr = i.Replace("<segment>", "").ToString();
-                                newstr = newstr.Replace("</segment>", "").ToString();
+                                var newstr = i.Replace("<segment>", "");
+                                newstr = newstr.Replace("</segment>", "");
                                 Segments += newstr +",";
                             }
                             else
                             {
-                                var newstr = i;
-                                newstr = i.Replace("<segment>", "").ToString();
-                                newstr = newstr.Replace("</segment>", "").ToString();
+                                var newstr = i.Replace("<segment>", "");
+                                newstr = newstr.Replace("</segment>", "");
                                 Segments += newstr;
                             }
 
