@@ -284,8 +284,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             using (QMagicEntities db = new QMagicEntities())
             {
                 int UserID = Convert.ToInt32(Session["MagicUser"]);
-                var ticket = db.qmTicket.Where(x => x.CalledUserID == UserID && x.EndTime == null).OrderByDescending(x => x.CallingTime).Skip(1).ToList();
-                foreach (var Ticketitem in ticket)
+                var tickets = db.qmTicket.Where(x => x.CalledUserID == UserID && x.EndTime == null).OrderByDescending(x => x.CallingTime).Skip(1).ToList();
+                foreach (var Ticketitem in tickets)
                 {
                     Ticketitem.EndTime = DateTime.Now;
                     db.SaveChanges();

@@ -71,13 +71,13 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                 // Takes the first role whose name contains "Terminal". Any role name with that
                 // substring qualifies.
-                qmUserRole getRoleID = qMagicEntities.qmUserRole.Where(x => x.UserRoleName.Contains("Terminal")).FirstOrDefault();
+                qmUserRole getRole = qMagicEntities.qmUserRole.Where(x => x.UserRoleName.Contains("Terminal")).FirstOrDefault();
                 qmUser checkUser = qMagicEntities.qmUser.Where(x => x.Username == LDAPID).FirstOrDefault();
                 // The new user takes the profile picture of the user with the lowest UserID.
                 qmUser getProfilePicture = qMagicEntities.qmUser.OrderBy(x => x.UserID).FirstOrDefault();
 
                 // A missing role also ends in "EXIST--", not just an existing username.
-                if (checkUser == null && getRoleID != null)
+                if (checkUser == null && getRole != null)
                 {
                     qmUser createUser = new qmUser()
                     {
@@ -91,7 +91,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         PhoneNumber = "999999",
                         ProfilePicture = getProfilePicture.ProfilePicture,
                         Username = LDAPID,
-                        UserRoleID = getRoleID.UserRoleID,
+                        UserRoleID = getRole.UserRoleID,
                         CreatedUserID = 1
                     };
 
@@ -130,25 +130,25 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 UserPrincipal principal = UserPrincipal.FindByIdentity(principalContext, User.Identity.Name);
                 if (principal == null)
                 {
-                    string First = UserPrincipal.Current.SamAccountName;
+                    string LDAPName = UserPrincipal.Current.SamAccountName;
                     // Only the empty string moves on to the next fallback. A null value is
                     // returned as it is.
-                    if (First == "")
+                    if (LDAPName == "")
                     {
-                        string Second = this.HttpContext.User.Identity.Name;
+                        string HTTPUserName = this.HttpContext.User.Identity.Name;
 
-                        if (Second == "")
+                        if (HTTPUserName == "")
                         {
-                            string Third = this.Request.LogonUserIdentity.Name;
+                            string LogOnUserIdentityName = this.Request.LogonUserIdentity.Name;
 
-                            if (Third == "")
+                            if (LogOnUserIdentityName == "")
                             {
                                 return "ERROR_FETCH_AD_USER_NAME";
 
                             }
                             else
                             {
-                                return Third;
+                                return LogOnUserIdentityName;
                             }
                         }
                         else
@@ -158,7 +158,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     }
                     else
                     {
-                        return First;
+                        return LDAPName;
                     }
 
                 }

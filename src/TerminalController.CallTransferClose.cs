@@ -57,7 +57,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 qmService Service = db.qmService.Where(x => x.ServiceID == Ticket.ServiceID).FirstOrDefault();
                 qmTerminal Terminal = db.qmTerminal.Where(x => x.TerminalID == TerminalID).FirstOrDefault();
 
-                string txtOne = "عزيزي "
+                string ArabicMsg = "عزيزي "
                   + Customer.Name + " "
                   + Customer.Surname + " رقم تذكرتك هو "
                   + Ticket.TicketPrefix + " "
@@ -66,7 +66,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                   + Service.ServiceName + " ، يرجى التوجه للغرفه "
                   + Terminal.TerminalName + " لتلقي الخدمة.";
 
-                ViewBag.isSendSMS = SendSMS(Customer.Phone, "Dear " + Customer.Name + " " + Customer.Surname + " Your ticket number is " + Ticket.TicketPrefix + Ticket.TicketNumber.ToString() + " for " + Service.ServiceName + " please proceed to " + Terminal.TerminalName + " to be served.\n\n" + txtOne);
+                ViewBag.isSendSMS = SendSMS(Customer.Phone, "Dear " + Customer.Name + " " + Customer.Surname + " Your ticket number is " + Ticket.TicketPrefix + Ticket.TicketNumber.ToString() + " for " + Service.ServiceName + " please proceed to " + Terminal.TerminalName + " to be served.\n\n" + ArabicMsg);
  
             }
 
@@ -120,14 +120,14 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                     theCustomerObj.Surname = "";
                 }
 
-                string txtOne = "عزيزي "
+                string ArabicMsg = "عزيزي "
                   + theCustomerObj.Name + " "
                   + theCustomerObj.Surname + " تم تحويل رقم التذكرة الخاص بك "
                   + theTicketObj.TicketPrefix
                   + theTicketObj.TicketNumber.ToString() + " إلى "
                   + theServiceObj.ServiceName + "  ، يرجى المتابعة إلى منطقة الانتظار ليتم استدعاؤك للخدمة."; 
 
-                ViewBag.isSendSMS = SendSMS(theCustomerObj.Phone, "Dear " + theCustomerObj.Name + " " + theCustomerObj.Surname + " Your ticket " + theTicketObj.TicketPrefix + theTicketObj.TicketNumber.ToString() + " has been transferred to " + theServiceObj.ServiceName + ". Please proceed to the waiting area to be called up for service.\n\n" + txtOne);
+                ViewBag.isSendSMS = SendSMS(theCustomerObj.Phone, "Dear " + theCustomerObj.Name + " " + theCustomerObj.Surname + " Your ticket " + theTicketObj.TicketPrefix + theTicketObj.TicketNumber.ToString() + " has been transferred to " + theServiceObj.ServiceName + ". Please proceed to the waiting area to be called up for service.\n\n" + ArabicMsg);
             }
 
             ViewBag.RowEffect = ReturnType; 

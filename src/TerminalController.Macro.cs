@@ -152,10 +152,10 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                 {
                                     foreach (var transferticket in TransferTickets)
                                     {
-                                        var TransferTicket2 = qmContext.qmTicket.Find(transferticket.TicketID);
-                                        if (TransferTicket2.BranchID == terminal.BranchID)
+                                        var TransferredTicket = qmContext.qmTicket.Find(transferticket.TicketID);
+                                        if (TransferredTicket.BranchID == terminal.BranchID)
                                         {
-                                            AllTTicket.Add(TransferTicket2);
+                                            AllTTicket.Add(TransferredTicket);
                                         }
                                     }
                                 }
@@ -167,10 +167,10 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                 {
                                     foreach (var transferticket in TransferTickets)
                                     {
-                                        var TransferTicket2 = qmContext.qmTicket.Find(transferticket.TicketID);
-                                        if (TransferTicket2.BranchID == terminal.BranchID)
+                                        var TransferredTicket = qmContext.qmTicket.Find(transferticket.TicketID);
+                                        if (TransferredTicket.BranchID == terminal.BranchID)
                                         {
-                                            AllTTicket.Add(TransferTicket2);
+                                            AllTTicket.Add(TransferredTicket);
                                         }
                                     }
                                 }
@@ -187,12 +187,12 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                 ).ToList();
                                 if (STTickets.Count() > 0)
                                 {
-                                    foreach (var stricket in STTickets)
+                                    foreach (var stticket in STTickets)
                                     {
-                                        var STTicket2 = qmContext.qmTicket.Find(stricket.TicketID);
-                                        if (STTicket2.BranchID == terminal.BranchID)
+                                        var TransferredTicket = qmContext.qmTicket.Find(stticket.TicketID);
+                                        if (TransferredTicket.BranchID == terminal.BranchID)
                                         {
-                                            ServiceTicket.Add(STTicket2);
+                                            ServiceTicket.Add(TransferredTicket);
                                         }
                                     }
                                 }
@@ -200,19 +200,19 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         }
                         if (elsline.Attribute("type").Value == "FIFO")
                         {
-                            var fi2 = new List<qmTicket>();
+                            var FifoLineTickets = new List<qmTicket>();
                             foreach (var fifo in elsline.Elements("fifo"))
                             {
                                 int serviceid = Convert.ToInt32(fifo.Element("service").Value);
                                 int segmentid = Convert.ToInt32(fifo.Element("segment").Value);
-                                fi2.AddRange(qmContext.qmTicket.Where(x => x.SegmentID == segmentid &&
+                                FifoLineTickets.AddRange(qmContext.qmTicket.Where(x => x.SegmentID == segmentid &&
                                                                                 x.BranchID == terminal.BranchID &&
                                                                                 x.ServiceID == serviceid &&
                                                                                 x.CallingTime == null &&
                                                                                 x.CalledTerminalID == null &&
                                                                                 x.CalledUserID == null).ToList());
                             }
-                            FifoAllTicket.AddRange(fi2.OrderBy(x => x.PrintTime));
+                            FifoAllTicket.AddRange(FifoLineTickets.OrderBy(x => x.PrintTime));
                         }
 
                         if (elsline.Attribute("type").Value == "Advance")
@@ -238,12 +238,12 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             }
                             AdvanceTicketList.RemoveAll(item => item == null);
                             AdvanceTicketList = AdvanceTicketList.Distinct().OrderBy(x => x.TicketID).Take(200).ToList();
-                            var FifoAndTransffarFirst = qmContext.qmTicket.Where(x => x.CalledTerminalID == TerminalID).Where(x => x.CallingTime.Value.Day == DateTime.Now.Day).Where(x => x.CallingTime.Value.Month == DateTime.Now.Month).Where(x => x.CallingTime.Value.Year == DateTime.Now.Year).ToList();
-                            var AdvanceIndexStart = FifoAndTransffarFirst.Count();
-                            int i2 = 0;
+                            var CalledToday = qmContext.qmTicket.Where(x => x.CalledTerminalID == TerminalID).Where(x => x.CallingTime.Value.Day == DateTime.Now.Day).Where(x => x.CallingTime.Value.Month == DateTime.Now.Month).Where(x => x.CallingTime.Value.Year == DateTime.Now.Year).ToList();
+                            var AdvanceIndexStart = CalledToday.Count();
+                            int Offset = 0;
                             while (AdvanceTicketList.Count() > 0)
                             {
-                                var ModRest = (AdvanceIndexStart + i2) % ToplamCallCount;
+                                var ModRest = (AdvanceIndexStart + Offset) % ToplamCallCount;
                                 if (ModRest == 0)
                                 {
                                     var adTicket = AdvanceTicketList.Where(x => x.SegmentID == Segments[0]).FirstOrDefault();
@@ -256,7 +256,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                                     AdvanceTicketResult.Add(adTicket);
                                     AdvanceTicketList.Remove(adTicket);
                                 }
-                                i2++;
+                                Offset++;
                             }
                         }
                     }

@@ -97,8 +97,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                             ViewBag.InterBag = "FlashNumber(" + CallTicket.TicketID + "," + TerminalID + ")";
                             if (Customer != null)
                             {
-                                string strBody = "عزيزي " + Customer.Name + " " + Customer.Surname + " رقم تذكرتك هو " + CallTicket.TicketPrefix + ' ' + CallTicket.TicketNumber + " الي " + Service.ServiceName + " ، يرجى التوجه للغرفه " + Terminal.TerminalName + " لتلقي الخدمة.";
-                                ViewBag.isSendSMS = SendSMS(Customer.Phone, ("Dear " + Customer.Name + " " + Customer.Surname + " Your ticket number is " + CallTicket.TicketPrefix + CallTicket.TicketNumber + " for " + Service.ServiceName + " please proceed to " + Terminal.TerminalName + " to be served." + "\n\n" + strBody));
+                                string ArabicMsg = "عزيزي " + Customer.Name + " " + Customer.Surname + " رقم تذكرتك هو " + CallTicket.TicketPrefix + ' ' + CallTicket.TicketNumber + " الي " + Service.ServiceName + " ، يرجى التوجه للغرفه " + Terminal.TerminalName + " لتلقي الخدمة.";
+                                ViewBag.isSendSMS = SendSMS(Customer.Phone, ("Dear " + Customer.Name + " " + Customer.Surname + " Your ticket number is " + CallTicket.TicketPrefix + CallTicket.TicketNumber + " for " + Service.ServiceName + " please proceed to " + Terminal.TerminalName + " to be served." + "\n\n" + ArabicMsg));
                             }
                         }
                         else

@@ -54,8 +54,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             {
                 using (QMagicEntities db = new QMagicEntities())
                 {
-                    int CustomerAYDI = Convert.ToInt32(CustomerID);
-                    Customer = db.qmCustomer.Where(x => x.CustomerID == CustomerAYDI).FirstOrDefault();
+                    int ParsedCustomerID = Convert.ToInt32(CustomerID);
+                    Customer = db.qmCustomer.Where(x => x.CustomerID == ParsedCustomerID).FirstOrDefault();
                 }
             }
             ViewBag.Customer = Customer;
@@ -74,8 +74,8 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
             {
                 using (QMagicEntities db = new QMagicEntities())
                 {
-                    int CustomerAYDI = Convert.ToInt32(CustomerID);
-                  Customer =   db.qmCustomer.Where(x => x.CustomerID == CustomerAYDI).FirstOrDefault();
+                    int ParsedCustomerID = Convert.ToInt32(CustomerID);
+                  Customer =   db.qmCustomer.Where(x => x.CustomerID == ParsedCustomerID).FirstOrDefault();
                 }
             }
             ViewBag.Customer = Customer;
@@ -126,15 +126,15 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 db.Entry(customer).State = System.Data.Entity.EntityState.Modified;
                 db.SaveChanges();
 
-                qmTicket returnticket = db.qmTicket.Where(x => x.CustomerID == customer.CustomerID).OrderByDescending(x => x.TicketID). Take(1).FirstOrDefault();
+                qmTicket LatestTicket = db.qmTicket.Where(x => x.CustomerID == customer.CustomerID).OrderByDescending(x => x.TicketID). Take(1).FirstOrDefault();
                 // A customer with no ticket yet gets no ticket SMS.
-                if (returnticket == null)
+                if (LatestTicket == null)
                 {
                     return View();
                 }
-                qmService Taketicketservice = db.qmService.Where(x => x.ServiceID == returnticket.ServiceID).FirstOrDefault();
-                string English = "Dear " + customer.Name + " " + customer.Surname + ", Your ticket number is " + returnticket.TicketPrefix + returnticket.TicketNumber.ToString() + " for " + Taketicketservice.ServiceName + ". Please proceed to the waiting area to be called up for service.";
-                string Arabic = "عزيزي " + customer.Name + " " + customer.Surname + " رقم التذكرة هو " + returnticket.TicketPrefix + returnticket.TicketNumber.ToString() + " الي " + Taketicketservice.ServiceName + " .يرجي التوجه الي منطقة الانتظار حتي يتم استدعاؤك للخدمة.";
+                qmService TicketService = db.qmService.Where(x => x.ServiceID == LatestTicket.ServiceID).FirstOrDefault();
+                string English = "Dear " + customer.Name + " " + customer.Surname + ", Your ticket number is " + LatestTicket.TicketPrefix + LatestTicket.TicketNumber.ToString() + " for " + TicketService.ServiceName + ". Please proceed to the waiting area to be called up for service.";
+                string Arabic = "عزيزي " + customer.Name + " " + customer.Surname + " رقم التذكرة هو " + LatestTicket.TicketPrefix + LatestTicket.TicketNumber.ToString() + " الي " + TicketService.ServiceName + " .يرجي التوجه الي منطقة الانتظار حتي يتم استدعاؤك للخدمة.";
                 SendSMS(customer.Phone, English + "\n\n" + Arabic);
                
 

@@ -23,11 +23,11 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 ViewBag.WaitingList = WaitingList;
 
 
-                var Serivce = db.qmService.ToList();
+                var Services = db.qmService.ToList();
 
-                var Segment = db.qmSegment.ToList();
-                ViewBag.ServiceList = Serivce;
-                ViewBag.SegmentList = Segment;
+                var Segments = db.qmSegment.ToList();
+                ViewBag.ServiceList = Services;
+                ViewBag.SegmentList = Segments;
             }
 
 
@@ -46,11 +46,11 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                 
 
 
-                var Serivce = db.qmService.ToList();
+                var Services = db.qmService.ToList();
 
-                var Segment = db.qmSegment.ToList();
-                ViewBag.ServiceList = Serivce;
-                ViewBag.SegmentList = Segment;
+                var Segments = db.qmSegment.ToList();
+                ViewBag.ServiceList = Services;
+                ViewBag.SegmentList = Segments;
 
                 List<TransferDTO> TransferDetails = new List<TransferDTO>();
 
@@ -66,7 +66,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                     TransferDetails.Add(new TransferDTO
                     {
-                        Segment = Segment.Where(x => x.SegmentID == rule.TransferID).FirstOrDefault(),
+                        Segment = Segments.Where(x => x.SegmentID == rule.TransferID).FirstOrDefault(),
                         WaitingCount=WaitingCount,
                         ServedCount=ServedCount
                     });

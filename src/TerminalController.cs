@@ -46,7 +46,7 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         var ServiceList = db.qmService.ToList();
                         var SegmentList = db.qmSegment.ToList();
                         var BranchList = db.qmBranch.ToList();
-                        var Macros = db.qmMacro.Where(x => x.MacroID == LoginTerminal.MacroID).FirstOrDefault();
+                        var Macro = db.qmMacro.Where(x => x.MacroID == LoginTerminal.MacroID).FirstOrDefault();
                         ViewBag.ServiceList = ServiceList;
                         ViewBag.SegmentList = SegmentList;
                         ViewBag.BranchList = BranchList;
@@ -56,17 +56,17 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
                         {
                             // Only the first rule link for this terminal is used, even if several
                             // exist.
-                            var RuleID = db.qmGenerateTicketTerminal.Where(x => x.TerminalID == LoginTerminal.TerminalID).FirstOrDefault();
-                            if (RuleID != null)
+                            var TerminalRule = db.qmGenerateTicketTerminal.Where(x => x.TerminalID == LoginTerminal.TerminalID).FirstOrDefault();
+                            if (TerminalRule != null)
                             {
                                 List<qmGenerateTicketRule> Rules = new List<qmGenerateTicketRule>();
                                 List<qmGenerateTicketItem> GenItems = new List<qmGenerateTicketItem>();
 
-                                Rules.AddRange(db.qmGenerateTicketRule.Where(x => x.GenerateTicketRuleID == RuleID.GenerateTicketRuleID).ToList());
+                                Rules.AddRange(db.qmGenerateTicketRule.Where(x => x.GenerateTicketRuleID == TerminalRule.GenerateTicketRuleID).ToList());
                                 foreach(var rule in Rules)
                                 {
                                     // Items from every loaded rule are pooled together and then
-                                    // sorted by OrderNumber at line 69, so the order runs across
+                                    // sorted by OrderNumber below, so the order runs across
                                     // all rules.
                                     GenItems.AddRange(db.qmGenerateTicketItem.Where(x => x.GenerateTicketRuleID == rule.GenerateTicketRuleID).ToList());
                                 }
@@ -82,19 +82,19 @@ namespace Dorrabex.QMagic.WebTerminal.Controllers
 
                         // The lazy pattern takes each segment element separately. Greedy matching
                         // would join neighbouring elements into one.
-                        var Segmentmatches = Regex.Matches(Macros?.XMLField ?? "", SegmentsPattern);
+                        var Segmentmatches = Regex.Matches(Macro?.XMLField ?? "", SegmentsPattern);
 
-                        var SegmentPlaceHolder = Segmentmatches.Cast<Match>().Select(match => match.Value).ToList();
+                        var SegmentElements = Segmentmatches.Cast<Match>().Select(match => match.Value).ToList();
                         // Builds a comma-separated list with no trailing comma. For example,
                         // "<segment>3</segment><segment>5</segment>" gives "3,5". With no matches
                         // it stays "".
                         string Segments = "";
                         int index = 0;
-                        foreach(var i in SegmentPlaceHolder)
+                        foreach(var i in SegmentElements)
                         {
                             index++;
                             // Only the last match skips the separator.
-                            if (index != SegmentPlaceHolder.Count())
+                            if (index != SegmentElements.Count())
                             {
                                 var newstr = i.Replace("<segment>", "");
                                 newstr = newstr.Replace("</segment>", "");
