@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Dorrabex.QMagic.WebTerminal.Tests
 {
-    // The clerk's jobs, one a test, at terminal 1 ("localhost", the name of 127.0.0.1 here).
+    // The clerk's actions at terminal 1 ("localhost", the name of 127.0.0.1 here).
     public class TerminalTests
     {
         public const string Counters = HomeTests.Users +
